@@ -316,7 +316,7 @@ namespace GarviTec
         {
             // Clamps to the text: for "ABCDEF", offset 2 and count 10 give "CDEF", and offset 6 or
             // more gives "".
-            return offset >= raw.Length ? "" : raw.Substring(offset, Math.Min((int)count, raw.Length - offset));
+            return offset >= raw.Length ? "" : raw.Substring(offset, Math.Min(count, raw.Length - offset));
         }
 
         public string GetPart(string key, ushort offset, ushort count) { return Part(Get(key), offset, count); }
