@@ -73,7 +73,7 @@ namespace GarviTec
             using (StreamReader rows = new StreamReader(typeof(WpgProtocol).Assembly.GetManifestResourceStream("GarviTec.actions.tsv")))
             {
                 // The first row holds headers and is skipped.
-                rows.ReadLine(); // Column names.
+                rows.ReadLine();
                 string line;
                 while ((line = rows.ReadLine()) != null)
                 {
@@ -127,8 +127,7 @@ namespace GarviTec
                     }
                     int n;
                     if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out n) || n > 100) return null;
-                    value = n.ToString(CultureInfo.InvariantCulture);
-                    return action.Base + " " + value + "\r\n";
+                    return action.Base + " " + n.ToString(CultureInfo.InvariantCulture) + "\r\n";
                 case "text":
                     // Text must be 1 to 24 printable ASCII characters with at least one non-space;
                     // any control byte rejects the whole argument.
