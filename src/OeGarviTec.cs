@@ -77,12 +77,12 @@ namespace GarviTec
                 string line;
                 while ((line = rows.ReadLine()) != null)
                 {
-                    string[] c = line.Split('\t');
-                    set.Add(c[0], new WpgAction
+                    string[] columns = line.Split('\t');
+                    set.Add(columns[0], new WpgAction
                     {
-                        Id = c[0], Only650 = c[1] == "650", Base = c[2], Kind = c[3],
-                        Values = c[4].Split('|'), Follow = c[5] == "-" ? null : c[5],
-                        Sensitive = c[6] == "1"
+                        Id = columns[0], Only650 = columns[1] == "650", Base = columns[2], Kind = columns[3],
+                        Values = columns[4].Split('|'), Follow = columns[5] == "-" ? null : columns[5],
+                        Sensitive = columns[6] == "1"
                     });
                 }
             }
